@@ -234,7 +234,7 @@ namespace CalteRen
                 else { Finished = true; Result = Job.State == "cancelled" ? 2 : 1; Page(Job.State == "cancelled" ? "Download cancelled" : "Could not finish", Job.Error + "\nCompleted download chunks are kept. Run LANDALIO Update to retry."); Next.Content = "Close"; }
             };
             timer.Start();
-            new System.Threading.Thread(delegate
+            new System.Threading.Thread(delegate()
             {
                 try { work(); Job.State = "done"; }
                 catch (OperationCanceledException) { Job.State = "cancelled"; }

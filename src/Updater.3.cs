@@ -150,7 +150,7 @@ namespace CalteRen
             }
         }
 
-        public static List<string> Closure(UpdatePlan plan, IEnumerable<string> chosen, Dictionary<string, string> why, Dictionary<string, string> with = null)
+        public static List<string> Closure(UpdatePlan plan, IEnumerable<string> chosen, Dictionary<string, string> why = null, Dictionary<string, string> with = null)
         {
             var c = plan.Catalog;
             var result = new List<string>();

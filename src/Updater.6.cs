@@ -80,7 +80,7 @@ namespace CalteRen {
                         WriteJson(args.Get("json"), JsonPlan(plan));
                     // A new unit counts as an update only when its key is already installed. A new
                     // unit that is not installed is reported below as NEW and is not chosen.
-                    var changed = plan.Rows.Where(r => r.Kind == RowKind.Changed || r.Kind == RowKind.Required || r.Kind == RowKind.New && plan.IsInstalled(r.Unit)).ToList();
+                    var changed = plan.Rows.Where(r => r.Kind == RowKind.Update || r.Kind == RowKind.Required || r.Kind == RowKind.New && plan.IsInstalled(r.Unit)).ToList();
                     Program.Report(args, changed.Count == 0
                         ? "UP TO DATE: " + plan.Installed
                         : "UPDATE: " + plan.Installed + " -> " + plan.Catalog.Version + ": " + string.Join("; ", changed.Select(r => Describe(plan, r))));
@@ -96,7 +96,7 @@ namespace CalteRen {
                 // below.
                 var named = Units(args) ?? new HashSet<string>();
                 // A held unit is left behind unless it is named with --units.
-                var chosen = plan.Rows.Where(r => (r.Kind == RowKind.Changed || r.Kind == RowKind.Required || r.Kind == RowKind.New && plan.IsInstalled(r.Unit)) && (r.Held.Length == 0 || named.Contains(r.Unit))).Select(r => r.Unit).ToList();
+                var chosen = plan.Rows.Where(r => (r.Kind == RowKind.Update || r.Kind == RowKind.Required || r.Kind == RowKind.New && plan.IsInstalled(r.Unit)) && (r.Held.Length == 0 || named.Contains(r.Unit))).Select(r => r.Unit).ToList();
                 foreach (var r in plan.Rows.Where(r => r.Held.Length > 0 && plan.IsInstalled(r.Unit) && !named.Contains(r.Unit)))
                     Program.Report(args, "HELD: " + r.Unit + ": your " + r.Held + " licence does not cover " + plan.Catalog.Version + " (name it with --units to update it anyway)");
                 // Units and packs are NAMED here.

@@ -324,10 +324,10 @@ namespace CalteRen
 
                 var news = p.Rows.Where(r => r.Kind == RowKind.New).ToList();
                 var offers = p.Rows.Where(r => r.Kind == RowKind.Offer).ToList();
-                var tickable = p.Rows.Where(r => r.Kind == RowKind.Installed || r.Kind == RowKind.Required).ToList();
+                var tickable = p.Rows.Where(r => r.Kind == RowKind.Update || r.Kind == RowKind.Required).ToList();
                 // What the person CAN install: the nodes in their packs that this machine does
                 // not have, in one fold so the unticked ones stay out of the way.
-                var more = p.Rows.Where(r => r.Kind == RowKind.More).ToList();
+                var more = p.Rows.Where(r => r.Kind == RowKind.Add).ToList();
                 var orphans = p.Rows.Where(r => r.Kind == RowKind.Orphan).ToList();
                 var v = p.Catalog.Version;
                 var notes = new List<string>();
@@ -499,7 +499,7 @@ namespace CalteRen
                     string verb = installs && updates ? "Install and update"
                         : installs ? "Install"
                         : updates ? "Update"
-                        : plan.Rows.Any(r => r.Kind == RowKind.Installed || r.Kind == RowKind.Required) ? "Update"
+                        : plan.Rows.Any(r => r.Kind == RowKind.Update || r.Kind == RowKind.Required) ? "Update"
                         : "Install";
                     update.Content = bytes > 0 ? verb + " (" + Size(bytes) + ")" : verb;
                     update.IsEnabled = shown.Count > 0 && !applying;
@@ -522,7 +522,7 @@ namespace CalteRen
                 // Rows locked by Held, and orphan or required rows, are left out, so Select all
                 // never touches what the person is not asked about.
                 return lines.Where(l => l.Row.Tickable && l.Row.Held.Length == 0 &&
-                    (l.Row.Kind == RowKind.New || l.Row.Kind == RowKind.More || l.Row.Kind == RowKind.Update))
+                    (l.Row.Kind == RowKind.New || l.Row.Kind == RowKind.Add || l.Row.Kind == RowKind.Update))
                     .ToList();
             }
 
