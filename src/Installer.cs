@@ -551,9 +551,10 @@ namespace CalteRen
                         continue;
                     foreach (string e in value.Split(';'))
                     {
-                        // Entries under the target itself are skipped by prefix, so the folder
-                        // being installed never counts as another installation.
-                        if (e.Length == 0 || e.TrimEnd('\\').StartsWith(target.TrimEnd('\\'),
+                        // The target itself and entries under it, compared with a separator, are
+                        // skipped, so the folder being installed never counts as another
+                        // installation while a sibling such as "LANDALIO Tools 2" still does.
+                        if (e.Length == 0 || (e.TrimEnd('\\') + "\\").StartsWith(target.TrimEnd('\\') + "\\",
                                                                         StringComparison.OrdinalIgnoreCase))
                             continue;
                         try
@@ -629,7 +630,7 @@ namespace CalteRen
                 // True when any recorded pack differs from this one, meaning another pack shares
                 // the folder.
                 bool ownProduct = installed.Any(p => p != Title());
-                if (ownProduct && Updater.Newer(version, existingProduct))
+                if (ownProduct && Updater.Newer(existingProduct, version))
                     version = existingProduct;
             }
             if (!installed.Contains(Title()))

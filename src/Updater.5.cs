@@ -12,8 +12,8 @@ namespace CalteRen
         // later copy of unchanged content can share one file with the others instead of
         // taking a second copy's space.
         // Only files whose contents now match an already-published update file are
-        // counted, so every drive stays independently complete and nothing is lost if
-        // a copy is later removed or overwritten.
+        // joined, each name made a hard link to the keeper, and only what was joined is
+        // counted.
         public static long ShareCopies(string target, Job job)
         {
             // Without link support on the volume there is nothing to share, and the result is zero
@@ -79,7 +79,9 @@ namespace CalteRen
                         // the index was read, the group is left uncounted instead of overstating
                         // the saving.
                         if (members.Count(p => File.Exists(p)) != members.Count) continue;
-                        saved += size;
+                        // Every name of the member is linked over to the keeper; the member's
+                        // space is saved only once none of its names is left apart.
+                        if (members.Count(p => LinkOver(p, keeper, journal)) == members.Count) saved += size;
                     }
                 }
                 catch (IOException) { }
