@@ -29,6 +29,11 @@ namespace CalteRen.Tests
 
         public string this[string rel] { get { return Path.Combine(Dir, rel); } }
 
+        // Args with --log: a name relative to the working folder, as Args takes "/..." for a flag.
+        public readonly string Log = "calteren-" + Guid.NewGuid().ToString("N") + ".log";
+        public Args Args() { return CalteRen.Args.Parse(new[] { "--log", Log }); }
+        public string[] Logged() { return File.Exists(Log) ? File.ReadAllLines(Log) : new string[0]; }
+
         public void Set(string name, string value)
         {
             if (!vars.ContainsKey(name)) vars[name] = Environment.GetEnvironmentVariable(name);
@@ -44,7 +49,7 @@ namespace CalteRen.Tests
             Updater.Unlock();
             foreach (var v in vars) Environment.SetEnvironmentVariable(v.Key, v.Value);
             Installer.Notes.Clear();
-            try { Directory.Delete(Dir, true); } catch { }
+            try { Directory.Delete(Dir, true); File.Delete(Log); } catch { }
         }
     }
 
@@ -76,9 +81,6 @@ namespace CalteRen.Tests
             output.Write(rest, 0, rest.Length);
             return output.ToArray();
         }
-
-        // Lines of a report file written through --log.
-        public static string[] Log(string file) { return File.Exists(file) ? File.ReadAllLines(file) : new string[0]; }
     }
 
     // Writes a package as src/package-format.cs reads it: the head, the blocks, then the index.
