@@ -19,6 +19,8 @@ namespace CalteRen
         private string folder = Installer.Existing() ?? Program.DefaultTarget, modelsFolder = "", researchFolder = "";
         // The model packs ticked when the model page was left; null until then.
         private string[] picked;
+        // The Nuke, GPU and Python warnings, found once when the folder page first shows.
+        private string warnings;
         private readonly List<Dictionary<string, object>> research;
         private readonly HashSet<string> researchPicked = new HashSet<string>();
 
@@ -71,7 +73,8 @@ namespace CalteRen
                 page.Children.Add(Tick("Set up Nuke to load LANDALIO Tools", nuke, delegate(bool v) { nuke = v; }));
                 page.Children.Add(Text("Models folder, optional: a folder a studio's computers share keeps the AI models once for all of them. Empty means this install.", "Body"));
                 page.Children.Add(Box(modelsFolder, delegate(string v) { modelsFolder = v; }));
-                string warnings = string.Join("\n\n", new[] { Installer.NukeWarning(), Installer.GpuWarning(), Installer.PythonWarning() }.Where(w => w != null));
+                if (warnings == null)
+                    warnings = string.Join("\n\n", new[] { Installer.NukeWarning(), Installer.GpuWarning(), Installer.PythonWarning() }.Where(w => w != null));
                 if (warnings.Length > 0) page.Children.Add(Text(warnings, "Body"));
             }
             else if (n == 2)
