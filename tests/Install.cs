@@ -140,6 +140,7 @@ namespace CalteRen.Tests
         {
             using (var t = new Temp())
             {
+                Assert.Equal("2.0", Fixture.Package.Version);
                 foreach (var pair in new[] { Tuple.Create("3.0", "3.0"), Tuple.Create("1.0", "2.0") })
                 {
                     string target = t["at " + pair.Item1];
