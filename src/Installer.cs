@@ -339,10 +339,10 @@ namespace CalteRen
                  + " set to its folder" + (python != null ? " (" + python + ")." : ".");
         }
 
-        //  A process's output, read whole;  null on any failure.  The whole command has 15 seconds,
+        //  A process's output, read whole;  null on any failure.  The whole command has timeoutMs (15 s),
         //  stderr is drained as it comes so the pipe cannot fill up, and the Start is inside the try
         //  so a program that refuses to start cannot throw past the caller.
-        static string Run(string exe, string arguments)
+        internal static string Run(string exe, string arguments, int timeoutMs = 15000)
         {
             try
             {
@@ -357,7 +357,7 @@ namespace CalteRen
                     // unread stderr pipe would block and the wait would always time out.
                     Task<string> output = proc.StandardOutput.ReadToEndAsync();
                     proc.StandardError.ReadToEndAsync();
-                    if (!proc.WaitForExit(15000))
+                    if (!proc.WaitForExit(timeoutMs))
                     {
                         try { proc.Kill(); } catch { }
                         return null;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace CalteRen
 {
@@ -173,25 +171,7 @@ namespace CalteRen
         // A program's standard output; null when it fails, exits with an error or runs past the time.
         public static string RunTool(string exe, string arguments, int timeoutMs)
         {
-            try
-            {
-                var info = new ProcessStartInfo(exe, arguments)
-                {
-                    UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
-                };
-                using (Process proc = Process.Start(info))
-                {
-                    Task<string> output = proc.StandardOutput.ReadToEndAsync();
-                    proc.StandardError.ReadToEndAsync();
-                    if (!proc.WaitForExit(timeoutMs))
-                    {
-                        try { proc.Kill(); } catch { }
-                        return null;
-                    }
-                    return proc.ExitCode == 0 ? output.Result : null;
-                }
-            }
-            catch { return null; }
+            return Installer.Run(exe, arguments, timeoutMs);
         }
 
         static string Labels(IEnumerable<NodeInfo> nodes)
