@@ -309,7 +309,8 @@ internal sealed class SetupWindow {
                 if (Installer.Notes.Count > 0) doneText.Text += "\n\n" + string.Join("\n", Installer.Notes);
                 Show(4);
             } catch (Exception e) {
-                // Stays on the copying page because the files are already in place.
+                // Back on the folder page, so installing again can retry; the files are in place.
+                Show(2);
                 status.Text = "The files are installed, but Nuke could not be set up: " + e.Message;
             }
         } else if (copy.State == "cancelled") {

@@ -45,7 +45,7 @@ namespace CalteRen {
 		static string SharedKey(string full) {
 			return full.Substring(sharedFolder.Length).TrimStart('\\').Replace('\\', '/');
 		}
-		static Dictionary<string, SharedEntry> ReadSharedList() {
+		static Dictionary<string, SharedEntry> ReadSharedList(bool strict = false) {
 			Dictionary<string, SharedEntry> d = new Dictionary<string, SharedEntry>(StringComparer.OrdinalIgnoreCase);
 			try {
 				string p = Path.Combine(sharedFolder, SharedList);
@@ -54,7 +54,11 @@ namespace CalteRen {
 					long z;
 					if (f.Length >= 3 && long.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out z)) d[f[2]] = new SharedEntry { Sha = f[0], Size = z, Release = f.Length > 3 ? f[3] : "" };
 				}
-			} catch (Exception) { }
+			} catch (Exception) {
+				// Placement rewrites the whole list from what is read here, so there a failed read
+				// must stop it instead of erasing the other packs' records.
+				if (strict) throw;
+			}
 			return d;
 		}
 		public static Dictionary<string, int> ScanModelsFolder(string folder, Catalog c) {
@@ -158,7 +162,7 @@ namespace CalteRen {
 				return;
 			string stage = Path.Combine(target, Work, "staging");
 			using (SharedLock(job)) {
-				Dictionary<string, SharedEntry> list = ReadSharedList();
+				Dictionary<string, SharedEntry> list = ReadSharedList(true);
 				foreach (IGrouping<string, RemoteFile> copies in masked.GroupBy(f => SharedPath(target, f.Path), StringComparer.OrdinalIgnoreCase)) {
 					if (job.Cancel)
 						throw new OperationCanceledException();

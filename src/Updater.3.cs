@@ -172,14 +172,14 @@ namespace CalteRen
                     foreach (var k in unit.Needs.Concat(unit.Runtime.Where(x => plan.IsInstalled(x))))
                         if (c.ByKey.ContainsKey(k) && (!plan.IsInstalled(k) || plan.Outdated.Contains(k)))
                             add(k, key, false);
-                    // Installed, outdated units that depend on this key are pulled in as well and
-                    // recorded in "with" instead of "why", since they update together rather than
-                    // being needed.
-                    foreach (var n in c.Units)
-                        if ((n.Needs.Contains(key) || n.Runtime.Contains(key)) && plan.IsInstalled(n.Key) && plan.Outdated.Contains(n.Key))
-                            add(n.Key, key, true);
                 }
                 result.Add(key);
+                // Installed, outdated units that depend on this key are pulled in as well, after
+                // it, and recorded in "with" instead of "why", since they update together rather
+                // than being needed.
+                foreach (var n in c.Units)
+                    if ((n.Needs.Contains(key) || n.Runtime.Contains(key)) && plan.IsInstalled(n.Key) && plan.Outdated.Contains(n.Key))
+                        add(n.Key, key, true);
             };
             // Unknown keys, and orphan ids whose folder is no longer listed, are dropped silently.
             foreach (var k in chosen)

@@ -106,7 +106,8 @@ namespace CalteRen
             string blob = Path.Combine(staging, sha);
             if (File.Exists(blob))
             {
-                if (Hash(blob) == sha) return;
+                // Without candidates its parts are already in Total, so they count as done too.
+                if (Hash(blob) == sha) { if (candidates == null) Interlocked.Add(ref job.Done, parts.Sum(p => p[2])); return; }
                 File.Delete(blob); // an interrupted copy is not trusted, like a part that was never finished
             }
             string temp = blob + ".part";
