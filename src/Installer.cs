@@ -243,7 +243,7 @@ namespace CalteRen
             List<KeyValuePair<string, int>> found = NukeVersions();
             // Any release of major version 15 or later silences the warning, whatever older ones
             // are also installed.
-            if (found.Any(n => n.Value >= 15))
+            if (found.Any(n => n.Value >= Program.MinimumNuke))
                 return null;
             if (found.Count == 0)
                 return "No Nuke was found on this computer. LANDALIO Tools is made for Nuke " + Program.NukeRange + ".";
@@ -314,7 +314,7 @@ namespace CalteRen
         //  null when there is nothing to warn about.
         public static string PythonWarning()
         {
-            List<KeyValuePair<string, int>> sixteens = NukeVersions().Where(n => n.Value == 16).ToList();
+            List<KeyValuePair<string, int>> sixteens = NukeVersions().Where(n => n.Value == Program.PythonNuke).ToList();
             if (sixteens.Count == 0)
                 return null;
             List<KeyValuePair<string, string>> loads = PythonPaths();
@@ -331,11 +331,11 @@ namespace CalteRen
                     break;
                 }
             }
-            return "Nuke " + 16 + " may not start on this computer: another Python 3.11 (Anaconda, Miniconda or"
+            return "Nuke " + Program.PythonNuke + " may not start on this computer: another Python 3.11 (Anaconda, Miniconda or"
                  + " Spyder) registered its folders in " + String.Join(" and ", loads.Select(p => p.Key))
-                 + ", and Nuke " + 16 + "'s Python loads them instead of its own (Foundry article Q100716)."
+                 + ", and Nuke " + Program.PythonNuke + "'s Python loads them instead of its own (Foundry article Q100716)."
                  + " LANDALIO Tools changes nothing there. To fix it, back up that registry key (regedit, File >"
-                 + " Export) and delete it, or start Nuke " + 16 + " with the environment variable PYTHONHOME"
+                 + " Export) and delete it, or start Nuke " + Program.PythonNuke + " with the environment variable PYTHONHOME"
                  + " set to its folder" + (python != null ? " (" + python + ")." : ".");
         }
 
@@ -470,7 +470,7 @@ namespace CalteRen
                     n => n.IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) < 0).ToList();
                 if (adapters.Any(n => n.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0))
                     return "The NVIDIA driver on this computer did not answer. The AI and simulation tools need"
-                         + " a working NVIDIA driver, " + 580 + " or newer: install the latest from"
+                         + " a working NVIDIA driver, " + Program.MinimumDriver + " or newer: install the latest from"
                          + " nvidia.com/drivers.";
                 return "No NVIDIA graphics card was found" + (adapters.Count > 0 ? " (this computer has "
                      + String.Join(", ", adapters.Take(3)) + ")" : "")
@@ -485,14 +485,14 @@ namespace CalteRen
                 // A driver that does not parse, such as an empty field, raises no fault of its
                 // own; e.g. "572.16" parses as 572.16 and is flagged as below 580.
                 if (Double.TryParse(card[1], System.Globalization.NumberStyles.Float,
-                                    System.Globalization.CultureInfo.InvariantCulture, out driver) && driver < 580)
-                    card_faults.Add("its driver is " + card[1] + ": the AI and simulation tools need " + 580
+                                    System.Globalization.CultureInfo.InvariantCulture, out driver) && driver < Program.MinimumDriver)
+                    card_faults.Add("its driver is " + card[1] + ": the AI and simulation tools need " + Program.MinimumDriver
                                     + " or newer. Install the latest driver from nvidia.com/drivers");
                 // Compute capability 7.5 is the floor; e.g. "6.1" is flagged as too old, while an
                 // empty field falls through to the GTX name check instead.
                 if (Double.TryParse(card[2], System.Globalization.NumberStyles.Float,
                                     System.Globalization.CultureInfo.InvariantCulture, out compute)
-                    && compute < 7.5)
+                    && compute < Program.MinimumCompute)
                     card_faults.Add("it is too old for the AI and simulation tools, which need an RTX card"
                                     + " (RTX 20 series or newer)");
                 else if (card[0].IndexOf("GTX", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -673,7 +673,7 @@ namespace CalteRen
                     ? String.Join("; ", loads.Select(p => p.Key + " = " + p.Value)) : "none"));
                 Program.Report(args, "Nuke warning: " + (NukeWarning() ?? "none"));
                 Program.Report(args, "GPU warning: " + (GpuWarning() ?? "none"));
-                Program.Report(args, "Nuke " + 16 + " Python warning: " + (PythonWarning() ?? "none"));
+                Program.Report(args, "Nuke " + Program.PythonNuke + " Python warning: " + (PythonWarning() ?? "none"));
                 return 0;
             }
 
@@ -718,7 +718,7 @@ namespace CalteRen
                     Updater.Unlock();
                 }
                 Program.Report(args, String.Format("OK: {0} files, {1:N2} GB written in {2} ({3:N0} s)",
-                               copy.Count, (double)copy.Done / 1e9, target,
+                               copy.Count, copy.Done / 1e9, target,
                                (DateTime.Now - began).TotalSeconds));
                 foreach (string line in Notes)
                     Program.Report(args, "NOTE: " + line);

@@ -102,7 +102,7 @@ internal sealed class SetupWindow {
         // The byte count is rounded up to whole gigabytes: 3.2e9 bytes is shown as 4 GB.
         Find<TextBlock>("Needs").Text = string.Format(
             "Windows 10 or 11; Nuke, NukeX, Nuke Studio or Nuke Indie {1} (not Nuke Non-commercial, which allows no plug-ins); for the AI and simulation tools, an NVIDIA RTX 20, 30, 40 or 50 series card (or RTX professional) with driver {2} or newer; and {0:N0} GB of disk space.",
-            Math.Ceiling(Installer.Package.Installed / 1e9), Program.NukeRange, 580.0);
+            Math.Ceiling(Installer.Package.Installed / 1e9), Program.NukeRange, Program.MinimumDriver);
 
         // The licence tick only drives the button while the licence page is showing, since Next is
         // shared by every page.

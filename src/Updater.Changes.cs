@@ -380,9 +380,9 @@ namespace CalteRen
             {
                 if (job.Cancel) throw new OperationCanceledException();
                 var size = group.First().Size;
-                // Only files of at least 1048576 bytes are checked, so the cost of hashing is
+                // Only files of at least Pack.Link bytes are checked, so the cost of hashing is
                 // spent where a link saves the most.
-                if (size < 1048576 || w.Same.ContainsKey(group.Key)) continue;
+                if (size < Pack.Link || w.Same.ContainsKey(group.Key)) continue;
                 if (group.Any(f => SharedPath(target, f.Path) != null)) continue;
                 List<string> have, older;
                 if (bySha.TryGetValue(group.Key, out have))

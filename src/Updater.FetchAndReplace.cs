@@ -420,7 +420,7 @@ namespace CalteRen
                         if (File.Exists(dest)) moveOut(f.Path);
                         // Bytes that another file in the folder already holds are hard-linked from it
                         // when the volume supports links and the file is big enough for it to matter.
-                        if (first == null && alreadyThere != null && hardlinks && f.Size >= 1 << 20)
+                        if (first == null && alreadyThere != null && hardlinks && f.Size >= Pack.Link)
                         {
                             if (Unpack.CreateHardLink(dest, Full(target, alreadyThere), IntPtr.Zero))
                             {
@@ -457,7 +457,7 @@ namespace CalteRen
                         {
                             // Further files with the same bytes are hard-linked to the first one where
                             // the volume supports it; small files are copied.
-                            if (hardlinks && f.Size >= 1 << 20 && Unpack.CreateHardLink(dest, first, IntPtr.Zero)) { if (linked) job.LinkedFiles++; }
+                            if (hardlinks && f.Size >= Pack.Link && Unpack.CreateHardLink(dest, first, IntPtr.Zero)) { if (linked) job.LinkedFiles++; }
                             else File.Copy(first, dest);
                             journal.Write("placed", "-", f.Path);
                         }
@@ -569,7 +569,7 @@ namespace CalteRen
                 if ((attr & FileAttributes.ReadOnly) != 0) File.SetAttributes(full, attr & ~FileAttributes.ReadOnly);
                 // Flag 1 lets the move replace the existing file, swapping the link in under the
                 // original name in one step.
-                if (MoveFileEx(temp, full, 1)) return true;
+                if (MoveFileEx(temp, full, MoveReplaceExisting)) return true;
                 TryDelete(temp); return false;
             }
             catch { TryDelete(temp); return false; }

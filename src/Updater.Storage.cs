@@ -241,7 +241,7 @@ namespace CalteRen {
 				// once per destination below.
 				int installed = g.Count(f => dest(f.Path) == null);
 				// Renamed paths share one allocation with links; a copying volume holds each extra.
-				long saved = links && size >= 1048576 ? Math.Min(Math.Max(installed - 1, 0), 1023) : 0;
+				long saved = links && size >= Pack.Link ? Math.Min(Math.Max(installed - 1, 0), 1023) : 0;
 				staging += Math.Max(installed - 1 - saved, 0) * size + installed * 4096L;
 			}
 			foreach (IGrouping<string, RemoteFile> g in w.Where(f => dest(f.Path) != null).GroupBy(f => dest(f.Path), StringComparer.OrdinalIgnoreCase))
