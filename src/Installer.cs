@@ -577,9 +577,9 @@ namespace CalteRen
         public static void Finish(string target)
         {
             string local = Path.Combine(target, @"ofx\LANDALIOMatteCreator.ofx.bundle\Contents\Win64");
-            string devrt = Path.Combine(target, @"ofx\LANDALIOAiMatte.ofx.bundle\Contents\Win64\python\python.exe");
+            string aiMattePython = Path.Combine(target, @"ofx\LANDALIOAiMatte.ofx.bundle\Contents\Win64\python\python.exe");
             if (Directory.Exists(local))
-                File.WriteAllText(Path.Combine(local, "python-backend.txt"), devrt, new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(local, "python-backend.txt"), aiMattePython, new UTF8Encoding(false));
             //  Every other container that carries Python sources but no Python of its own is
             //  pointed at Ai Image Matte's as well
             string ofx = Path.Combine(target, "ofx");
@@ -591,7 +591,7 @@ namespace CalteRen
                     // pointer; one that has its own Python is left alone.
                     if (Directory.Exists(Path.Combine(binary, "python-src"))
                         && !File.Exists(Path.Combine(binary, @"python\python.exe")))
-                        File.WriteAllText(Path.Combine(binary, "python-backend.txt"), devrt,
+                        File.WriteAllText(Path.Combine(binary, "python-backend.txt"), aiMattePython,
                                           new UTF8Encoding(false));
                 }
             string template = Path.Combine(target, @"matcher\runtime\pyvenv.cfg.in");

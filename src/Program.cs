@@ -183,11 +183,11 @@ namespace CalteRen
                 return System.Environment.GetEnvironmentVariable(name, scope);
             // The fake file is read again on every call, so changes made by SetUser are seen by
             // later reads.
-            var beliefs = ReadFake(fake);
+            var variables = ReadFake(fake);
             string value;
             // Keys are scope name plus tab plus variable name, compared without case, as in the
             // file format.
-            return beliefs.TryGetValue(scope + "\t" + name, out value) ? value : null;
+            return variables.TryGetValue(scope + "\t" + name, out value) ? value : null;
         }
 
         public static string User(string name) { return Get(name, EnvironmentVariableTarget.User); }
@@ -201,27 +201,27 @@ namespace CalteRen
                 System.Environment.SetEnvironmentVariable(name, value, EnvironmentVariableTarget.User);
                 return;
             }
-            var beliefs = ReadFake(fake);
+            var variables = ReadFake(fake);
             string key = EnvironmentVariableTarget.User + "\t" + name;
             // A null value deletes the variable, just as passing null to SetEnvironmentVariable
             // does.
-            if (value == null) beliefs.Remove(key); else beliefs[key] = value;
-            File.WriteAllLines(fake, beliefs.Select(e => e.Key + "\t" + e.Value), new UTF8Encoding(false));
+            if (value == null) variables.Remove(key); else variables[key] = value;
+            File.WriteAllLines(fake, variables.Select(e => e.Key + "\t" + e.Value), new UTF8Encoding(false));
         }
 
         static Dictionary<string, string> ReadFake(string file)
         {
-            var beliefs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (!File.Exists(file)) return beliefs;
+            var variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (!File.Exists(file)) return variables;
             foreach (var line in File.ReadAllLines(file, Encoding.UTF8))
             {
                 var p = line.Split(new[] { '\t' }, 3);
                 // Lines with fewer than three fields or an empty name are skipped. The value may
                 // itself contain tabs because the split stops at three parts.
                 if (p.Length != 3 || p[1].Length == 0) continue;
-                beliefs[p[0] + "\t" + p[1]] = p[2];
+                variables[p[0] + "\t" + p[1]] = p[2];
             }
-            return beliefs;
+            return variables;
         }
 
         // ------------------------------------------------------------------- PATH

@@ -24,8 +24,8 @@ namespace CalteRen
             var machine = Env.Entries(Env.Machine(name));
             // A user variable equal to the machine's, entry for entry, is dropped. The machine
             // value then stands, and it holds the same entries.
-            var tell = kept.Count == machine.Count && kept.Zip(machine, (a, b) => Env.Same(a, b)).All(same => same);
-            Env.SetUser(name, kept.Count == 0 || tell ? null : string.Join(";", kept));
+            var sameAsMachine = kept.Count == machine.Count && kept.Zip(machine, (a, b) => Env.Same(a, b)).All(same => same);
+            Env.SetUser(name, kept.Count == 0 || sameAsMachine ? null : string.Join(";", kept));
         }
 
         /// <summary>

@@ -91,19 +91,19 @@ namespace CalteRen
         {
             if (!Path.IsPathRooted(folder)) throw new IOException("Choose a full research models folder path.");
             string key = J.S(model, "key");
-            string regionFolder = Path.Combine(folder, "LANDALIO Research Models", key);
+            string modelFolder = Path.Combine(folder, "LANDALIO Research Models", key);
             object[] weights = J.A(model, "weights");
             // The weights size plus every code file size, doubled below to leave room for the
             // .part copy next to each final file.
             long required = J.L(weights[1]) + J.A(model, "code").Sum(o => J.L(((object[])o)[2]));
             Updater.CheckSpace(folder, required * 2);
-            Directory.CreateDirectory(regionFolder);
+            Directory.CreateDirectory(modelFolder);
             foreach (object item in J.A(model, "code"))
             {
                 if (job.Cancel) throw new OperationCanceledException();
                 object[] source = (object[])item; string relative = (string)source[1];
                 if (!Updater.SafeRel(relative)) throw new IOException("Invalid research code path");
-                string file = Path.Combine(regionFolder, "code", relative.Replace('/', Path.DirectorySeparatorChar));
+                string file = Path.Combine(modelFolder, "code", relative.Replace('/', Path.DirectorySeparatorChar));
                 Dictionary<string, object> patches = J.D(model, "patches");
                 object patchValue;
                 object[] patch = patches != null && patches.TryGetValue(relative, out patchValue) ? (object[])patchValue : null;
@@ -127,7 +127,7 @@ namespace CalteRen
                 }
             }
             job.Current = "Downloading research model from its authors";
-            string weightFile = Path.Combine(regionFolder, (string)weights[0]);
+            string weightFile = Path.Combine(modelFolder, (string)weights[0]);
             Download((string)weights[3], weightFile, J.L(weights[1]), (string)weights[2], job);
             string accepted = DateTime.Now.ToString("s");
             var agreement = new Dictionary<string, object>
@@ -139,7 +139,7 @@ namespace CalteRen
             };
             // The acceptance record is written only after the weights have passed their checksum,
             // so a record only ever exists for a complete download.
-            Embedded.Atomic(Path.Combine(regionFolder, "LANDALIO_LICENCE_ACCEPTED.json"), Json(agreement));
+            Embedded.Atomic(Path.Combine(modelFolder, "LANDALIO_LICENCE_ACCEPTED.json"), Json(agreement));
             string registry = Environment.GetEnvironmentVariable("LANDALIO_RESEARCH_REGISTRY") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "LANDALIO", "research-models.json");
             Directory.CreateDirectory(Path.GetDirectoryName(registry));
             // The exclusive .lock file serialises read-modify-write of the shared registry between

@@ -138,15 +138,15 @@ namespace CalteRen {
             // A snapshot run renders the window to a file and returns without starting the message
             // loop. A refused plan is rendered as a message so the snapshot still shows something.
             if (args.Has("snapshot")) {
-                var sw = new UpdateWindow(target, server, args);
-                sw.Recovered = recovered;
+                var window = new UpdateWindow(target, server, args);
+                window.Recovered = recovered;
                 try {
-                    sw.Show(Plan(target, server, args));
-                    if (args.Has("select-all")) sw.SelectAll();
+                    window.Show(Plan(target, server, args));
+                    if (args.Has("select-all")) window.SelectAll();
                 } catch (UpdateRefused r) {
-                    sw.Say(r.Heading, r.Message);
+                    window.Say(r.Heading, r.Message);
                 }
-                Program.Snapshot(sw.Window, args.Get("snapshot"));
+                Program.Snapshot(window.Window, args.Get("snapshot"));
                 return 0;
             }
             var uw = new UpdateWindow(target, server, args);
